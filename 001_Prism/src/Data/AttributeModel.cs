@@ -20,7 +20,7 @@ namespace Prism.Data
         /// The same name can be reported for many objects. It maps to a single item, whose value
         /// set ignores duplicates, while the cache keeps the value for each object.
         /// </summary>
-        public void AddAttributeListItem(string name, string val, Guid objID)
+        public AttributeListItem AddAttributeListItem(string name, string val, Guid objID)
         {
             if (!AttributeDict.TryGetValue(name, out AttributeListItem attribItem))
             {
@@ -30,6 +30,7 @@ namespace Prism.Data
             attribItem.AddTotalValue(val);
 
             Cache.AddToCache(objID, name, val);
+            return attribItem;
         }
         
         /// <summary>

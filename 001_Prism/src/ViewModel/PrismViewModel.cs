@@ -176,6 +176,20 @@ namespace Prism.ViewModel
             await Logic.LoadObjects(AllObjects);
         }
 
+        /// <summary>
+        /// The layers are taken before the objects move, so the layers they leave can be purged
+        /// once they end up empty.
+        /// </summary>
+        public async Task Run()
+        {
+            List<Layer> objectLayers = Logic.GetSelectedObjectsLayers();
+
+            await Logic.ParseObjectsToLayers();
+
+            if (Logic.PurgeLayers)
+                Logic.PurgeEmptyLayers(objectLayers);
+        }
+
         private void Edit()
         {
             if (SelectedLayer == null) return;
