@@ -8,4 +8,28 @@ namespace TALNOVIO.AutoUpdate
         /// </summary>
         public void UpdateController(string controlName, int percentage = 0, string speed="");
     }
+
+    /// <summary>
+    /// A progress bar with its percentage, the name of the controller at work and the speed text.
+    /// </summary>
+    public partial class ProgressControl : System.Windows.Controls.UserControl, IProgressControl
+    {
+        public ProgressControl()
+        {
+            InitializeComponent();
+        }
+
+        public void UpdatePercentage(int percentage)
+        {
+            ProgressBar.Value = percentage;
+            PercentageText.Text = percentage + "%";
+        }
+
+        public void UpdateController(string controlName, int percentage = 0, string speed = "")
+        {
+            ControllerText.Text = controlName;
+            UpdatePercentage(percentage);
+            SpeedText.Text = speed;
+        }
+    }
 }
