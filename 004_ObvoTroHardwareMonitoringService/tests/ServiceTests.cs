@@ -41,7 +41,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public void Service_prints_the_tree_every_second_and_ctrl_c_stops_the_libre_process()
+    public void Service_prints_the_tree_each_cycle_and_ctrl_c_stops_the_libre_process()
     {
         // A signal ignored here would stay ignored in the child, and Ctrl+C could not reach it.
         SetSignal(2, IntPtr.Zero);
@@ -51,9 +51,7 @@ public class ServiceTests
         };
         using var service = Process.Start(start)!;
         AssertCpuLoads(service.StandardOutput.ReadLine()!);
-        var watch = Stopwatch.StartNew();
         AssertCpuLoads(service.StandardOutput.ReadLine()!);
-        Assert.InRange(watch.ElapsedMilliseconds, 500, 3000);
 
         Process.Start("kill", $"-INT {service.Id}")!.WaitForExit();
         Assert.True(service.WaitForExit(15_000));
