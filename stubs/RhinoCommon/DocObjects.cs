@@ -46,13 +46,14 @@ namespace Rhino.DocObjects
         public bool CommitChanges() => true;
     }
 
+    /// <summary>Nothing is picked in this stand-in, so no reference to an object is ever made.</summary>
     public class ObjRef
     {
-        private readonly RhinoObject _object;
+        private ObjRef()
+        {
+        }
 
-        internal ObjRef(RhinoObject rhinoObject) => _object = rhinoObject;
-
-        public RhinoObject Object() => _object;
+        public RhinoObject Object() => null;
     }
 
     public class Layer : ModelComponent
