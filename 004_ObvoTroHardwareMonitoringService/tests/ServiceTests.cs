@@ -67,8 +67,12 @@ public class ServiceTests
         AssertCpuLoads(await manager.ReadSensorTreeAsync(CancellationToken.None));
         var first = Managed(manager)!.Id;
 
-        Process.GetProcessById(first).Kill();
-        Process.GetProcessById(first).WaitForExit();
+        // One handle for both calls: once the killed child is reaped, GetProcessById would throw.
+        using (var killed = Process.GetProcessById(first))
+        {
+            killed.Kill();
+            killed.WaitForExit();
+        }
         AssertCpuLoads(await manager.ReadSensorTreeAsync(CancellationToken.None));
         var second = Managed(manager)!.Id;
         Assert.NotEqual(first, second);
