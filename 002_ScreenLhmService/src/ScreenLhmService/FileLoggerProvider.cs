@@ -58,12 +58,13 @@ internal sealed class FileLoggerProvider : ILoggerProvider
         _writer?.Flush();
         _writer?.Dispose();
         _writer = null;
-        _currentDate = newDate;
         var path = Path.Combine(_baseDir, $"lhm-service-{newDate}.log");
         // Append keeps lines from an earlier run on the same day; FileShare.Read lets the log be
         // read while the service holds it open.
         var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read, 4096, FileOptions.SequentialScan);
         _writer = new StreamWriter(fs);
+        // The date is recorded only once the file is open, so a failed open is retried on the next write.
+        _currentDate = newDate;
     }
 
     private sealed class FileLogger : ILogger

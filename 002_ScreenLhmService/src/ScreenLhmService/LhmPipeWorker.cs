@@ -113,7 +113,7 @@ internal sealed class LhmPipeWorker : BackgroundService
                 {
                     // Each request line gets one JSON reply line; null means the client closed its
                     // end, so the server drops this connection and makes a new pipe instance.
-                    var line = await reader.ReadLineAsync();
+                    var line = await reader.ReadLineAsync(stoppingToken);
                     if (line == null)
                         break;
                     if (string.IsNullOrWhiteSpace(line))
