@@ -86,7 +86,7 @@ public class PrismLogic : ObservableObject
     {
         foreach (var defaultAttributeName in AttributeCollection.CurrentInstance.DefaultAttributeNames)
         {
-            string defaultAttributeValue = GetObjectAttributeValueByName(rhinoObject, defaultAttributeName);
+            string defaultAttributeValue = GetObjectAttributeValueByName(rhinoObject, AttributeListItem.DressAttribute(defaultAttributeName));
 
             _ = AttributeCollection.CurrentInstance.AddAttributeListItem(defaultAttributeName,
                 defaultAttributeValue,
@@ -95,7 +95,7 @@ public class PrismLogic : ObservableObject
 
         foreach (var attributeKey in rhinoObject.Attributes.GetUserStrings().AllKeys)
         {
-            string attributeValue = GetObjectAttributeValueByName(rhinoObject, attributeKey);
+            string attributeValue = GetObjectAttributeValueByName(rhinoObject, AttributeListItem.DressAttribute(attributeKey));
 
             _ = AttributeCollection.CurrentInstance.AddAttributeListItem(attributeKey,
                 attributeValue, rhinoObject.Id);
@@ -111,7 +111,8 @@ public class PrismLogic : ObservableObject
         // Counts are rebuilt from scratch for the new selection, so the old ones are cleared
         // first.
         foreach (var attributeListItem in AttributeList) attributeListItem.SelectedValues.Clear();
-        _selectedObjects = e.RhinoObjects.ToList();
+        // The event holds only the objects whose state changed, so the document's selection is read.
+        _selectedObjects = GetSelectedObjects().ToList();
 
         await ProgressManager.ProgressWorkAsync(_selectedObjects, UpdateAttributeCount);
         await ProgressManager.ProgressWorkAsync(LayerList, ComputeItemsToBeProcessed);
@@ -126,6 +127,7 @@ public class PrismLogic : ObservableObject
         foreach (var attributeListItem in AttributeList) attributeListItem.SelectedValues.Clear();
 
         var objects = new List<RhinoObject>();
+        _selectedObjects = objects;
         // An empty list makes ProgressWorkAsync return at once, leaving only the cleared counts.
         await ProgressManager.ProgressWorkAsync(objects, UpdateAttributeCount);
         await ProgressManager.ProgressWorkAsync(LayerList, ComputeItemsToBeProcessed);
@@ -196,7 +198,8 @@ public class PrismLogic : ObservableObject
             LayerList.Add(item);
         }
         else
-            LayerList.Move(oldIndex, newIndex);
+            // Move takes the item out first, so a target below it has already shifted up by one.
+            LayerList.Move(oldIndex, oldIndex < newIndex ? newIndex - 1 : newIndex);
 
         RenderLayerItems();
     }
@@ -291,23 +294,29 @@ public class PrismLogic : ObservableObject
         // unit.
         uint undoRecord = RhinoDoc.ActiveDoc.BeginUndoRecord(Localization.CHANGE_OBJECT_LAYERS);
         RhinoDoc.ActiveDoc.Views.RedrawEnabled = false;
-        // A copy is iterated because selection events can replace _selectedObjects while the work
-        // awaits.
-        var selectedObjects = new List<RhinoObject>(_selectedObjects);
+        try
+        {
+            // A copy is iterated because selection events can replace _selectedObjects while the work
+            // awaits.
+            var selectedObjects = new List<RhinoObject>(_selectedObjects);
 
-        await ProgressManager.ProgressWorkAsync(selectedObjects, ParseObjectToLayerItem);
-        // Natural ordering makes layers get created in order like "2" before "10".
-        var layerDictEntries = _layerObjectDictionary.OrderBy(x => x.Key, new NaturalSortComparer()).ToList();
-        await ProgressManager.ProgressWorkAsync(layerDictEntries, ProcessObjectLayers);
-        var colorDictEntries = _layerColorDictionary.ToList();
-        // Colors are applied after every path exists, since ProcessLayerColors only looks up
-        // layers and skips any it cannot find.
-        await ProgressManager.ProgressWorkAsync(colorDictEntries, ProcessLayerColors);
+            await ProgressManager.ProgressWorkAsync(selectedObjects, ParseObjectToLayerItem);
+            // Natural ordering makes layers get created in order like "2" before "10".
+            var layerDictEntries = _layerObjectDictionary.OrderBy(x => x.Key, new NaturalSortComparer()).ToList();
+            await ProgressManager.ProgressWorkAsync(layerDictEntries, ProcessObjectLayers);
+            var colorDictEntries = _layerColorDictionary.ToList();
+            // Colors are applied after every path exists, since ProcessLayerColors only looks up
+            // layers and skips any it cannot find.
+            await ProgressManager.ProgressWorkAsync(colorDictEntries, ProcessLayerColors);
+        }
+        finally
+        {
+            // Redraw and the undo record are restored even when a layer cannot be created.
+            RhinoDoc.ActiveDoc.Views.RedrawEnabled = true;
+            _layerObjectDictionary = new Dictionary<string, List<RhinoObject>>();
 
-        RhinoDoc.ActiveDoc.Views.RedrawEnabled = true;
-        _layerObjectDictionary = new Dictionary<string, List<RhinoObject>>();
-
-        RhinoDoc.ActiveDoc.EndUndoRecord(undoRecord);
+            RhinoDoc.ActiveDoc.EndUndoRecord(undoRecord);
+        }
     }
 
     private void ProcessObjectLayers(KeyValuePair<string, List<RhinoObject>> entry)
@@ -415,10 +424,11 @@ public class PrismLogic : ObservableObject
         var attributes = rhinoObject.Attributes.GetUserStrings();
 
         // Clean name parser
-        var attributeValue = Localization.UNDEFINED + " [" + layerAttributeName + "]"; // a little intricate :)
         var attributePool = new Dictionary<string, string>();
         foreach (var attributeLabel in LayerListItem.IsolateAttributes(layerAttributeName))
         {
+            // Each token starts undefined, so a missing one never takes the previous token's value.
+            var attributeValue = Localization.UNDEFINED + " [" + layerAttributeName + "]"; // a little intricate :)
             // Special case for object name, which is not in the user strings
             if (attributeLabel == Localization.OBJECT_NAME)
                 attributeValue = rhinoObject.Attributes.Name;

@@ -26,7 +26,7 @@ public class ProgressManager : ObservableObject
         get => _progressValue;
         set
         {
-            if (SetProperty(ref _progressValue, value)) return;
+            if (!SetProperty(ref _progressValue, value)) return;
             OnPropertyChanged(nameof(ProgressMessage));
         }
     }

@@ -62,7 +62,8 @@ internal static class XmlIO {
         if (string.IsNullOrEmpty(fileName)) {
             return;
         }
-        if (!fileName.ToLower().EndsWith(".xml")) {
+        // A chosen file that exists is read under its own name, whatever its extension.
+        if (!fileName.ToLower().EndsWith(".xml") && !System.IO.File.Exists(fileName)) {
             fileName += ".xml";
         }
 
@@ -70,11 +71,11 @@ internal static class XmlIO {
         var serializer = new XmlSerializer(typeof(DataContract));
         using (var reader = XmlReader.Create(fileName)) {
             var result = (DataContract)serializer.Deserialize(reader);
-            // The current list is cleared only after deserialization succeeds, so a malformed file
-            // leaves it untouched.
-            logic.LayerList.Clear();
+            // The current list is cleared only after every item is read, so a malformed file, a
+            // bad colour or a missing layer list leaves it untouched.
             var layerItemList = result.Layers.Select(l =>
-                new LayerListItem(l.Name, ColorTranslator.FromHtml(l.Color)));
+                new LayerListItem(l.Name, ColorTranslator.FromHtml(l.Color))).ToList();
+            logic.LayerList.Clear();
             foreach (var layerItem in layerItemList) {
                 logic.LayerList.Add(layerItem);
             }

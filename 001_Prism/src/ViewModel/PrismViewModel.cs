@@ -119,13 +119,13 @@ namespace Prism.ViewModel
             set
             {
                 // The old value is captured before SetProperty overwrites it, so
-                // LastSelectedAttribute ends up holding the previous selection, including when the
-                // new value is null.
+                // LastSelectedAttribute holds the latest selection and keeps it when the new value
+                // is null.
                 AttributeListItem before = _selectedAttribute;
 
                 if (SetProperty(ref _selectedAttribute, value))
                 {
-                    LastSelectedAttribute = before;
+                    LastSelectedAttribute = value ?? before;
 
                     CheckButtonsState();
                 }
@@ -144,14 +144,14 @@ namespace Prism.ViewModel
             get => _selectedLayer; 
             set 
             {
-                // Same pattern as SelectedAttribute: the previous selection becomes
+                // Same pattern as SelectedAttribute: the latest selection stays in
                 // LastSelectedLayer, so Add and Transfer can still target a layer after the list
                 // selection has been cleared.
                 LayerListItem before = _selectedLayer;
 
                 if (SetProperty(ref _selectedLayer, value))
                 {
-                    LastSelectedLayer = before;
+                    LastSelectedLayer = value ?? before;
 
                     CheckButtonsState();
                 }
@@ -284,6 +284,7 @@ namespace Prism.ViewModel
             {
                 LayerUpEnabled = false;
                 LayerDownEnabled = false;
+                EditEnabled = false;
             }
             else
             {
@@ -291,8 +292,6 @@ namespace Prism.ViewModel
                 // index 1 enables both.
                 LayerUpEnabled = SelectedLayer.Index > 0;
                 LayerDownEnabled = SelectedLayer.Index < LayerList.Count - 1;
-                // EditEnabled is set only in this branch, so once it is true it stays true after
-                // the layer is deselected.
                 EditEnabled = true;
             }
 
