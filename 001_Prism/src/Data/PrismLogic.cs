@@ -244,13 +244,13 @@ public class PrismLogic : ObservableObject
 
         Layer parentLayer = null;
         Layer newLayer = null;
-        var traveLayerPathSegements = new List<string>();
+        var travelLayerPathSegments = new List<string>();
 
         foreach (var subLayerName in subLayerNames)
         {
-            traveLayerPathSegements.Add(subLayerName);
+            travelLayerPathSegments.Add(subLayerName);
             int layerTableIndex =
-                RhinoDoc.ActiveDoc.Layers.FindByFullPath(string.Join("::", traveLayerPathSegements), -1);
+                RhinoDoc.ActiveDoc.Layers.FindByFullPath(string.Join(Helpers.NamePathSeparator, travelLayerPathSegments), -1);
 
             if (layerTableIndex < 0)
             {
@@ -355,12 +355,12 @@ public class PrismLogic : ObservableObject
             {
                 // Each prefix of the full path is looked up so all ancestors are included, and
                 // Distinct removes ancestors shared by several layers.
-                var fullPath = layer.FullPath.Split(new[] {"::"}, StringSplitOptions.None);
+                var fullPath = layer.FullPath.Split(new[] {Helpers.NamePathSeparator}, StringSplitOptions.None);
                 var paths = new List<string>();
                 foreach (var path in fullPath)
                 {
                     paths.Add(path);
-                    var travelPath = string.Join("::", paths);
+                    var travelPath = string.Join(Helpers.NamePathSeparator, paths);
                     var index = layerTable.FindByFullPath(travelPath, -1);
                     if (index != -1) allLayers.Add(layerTable[index]);
                 }
