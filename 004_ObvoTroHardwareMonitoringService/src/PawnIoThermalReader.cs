@@ -83,11 +83,11 @@ internal sealed class PawnIoThermalReader : IDisposable
         // The first successful read latches whether a throttle log bit was already set at startup;
         // while that latch is true, a set log bit never raises logThrottle, so a log left over
         // from before the service started is not reported.
-        var firstRead = _initialIntelThrottleLog ?? (_initialIntelThrottleLog = wasLogged).Value;
+        var loggedOnFirstRead = _initialIntelThrottleLog ??= wasLogged;
         // A logged bit counts once: after _intelThrottleObserved is set, only an active throttle
         // raises logThrottle.
-        var logThrottle = active || (!firstRead && wasLogged && !_intelThrottleObserved);
-        if (!firstRead && wasLogged)
+        var logThrottle = active || (!loggedOnFirstRead && wasLogged && !_intelThrottleObserved);
+        if (!loggedOnFirstRead && wasLogged)
         {
             _intelThrottleObserved = true;
         }
@@ -259,14 +259,14 @@ internal sealed class PawnIoThermalReader : IDisposable
             var vendorName = RegisterText(vendor.Ebx, vendor.Edx, vendor.Ecx);
             var signature = X86Base.CpuId(1, 0);
             var eax = (uint)signature.Eax;
-            var steppingModel = (int)((eax >> 4) & 0xF);
+            var baseModel = (int)((eax >> 4) & 0xF);
             var baseFamily = (int)((eax >> 8) & 0xF);
             // The extended family is added only when the base family is 0xF, so for example Zen
             // reports 0xF + 0x8 = 0x17.
             var family = baseFamily == 0xF ? baseFamily + (int)((eax >> 20) & 0xFF) : baseFamily;
             var extendedModel = (int)((eax >> 16) & 0xF);
             // The extended model nibble applies only to families 6 and 0xF.
-            var model = baseFamily is 0x06 or 0x0F ? steppingModel | (extendedModel << 4) : steppingModel;
+            var model = baseFamily is 0x06 or 0x0F ? baseModel | (extendedModel << 4) : baseModel;
             var intel = vendorName == "GenuineIntel";
             // Only AMD families 0x17 through 0x1A are read; other AMD parts return
             // unsupported_cpu.
